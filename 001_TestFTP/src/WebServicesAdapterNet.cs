@@ -113,6 +113,7 @@ namespace WebServicesAdapter
             return address.ToString();
         }
 
+        // A call that names a PIN and a device SN, answered by an integer.
         private static unsafe int AskDevice(string method, sbyte* URLServer, sbyte* PIN, sbyte* SN, sbyte* Client, sbyte* ClientVersion)
         {
             return AskNumber(0, new string(URLServer), method, nameof(PIN), new string(PIN), nameof(SN), new string(SN),
