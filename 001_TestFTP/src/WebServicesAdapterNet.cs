@@ -113,6 +113,15 @@ namespace WebServicesAdapter
             return address.ToString();
         }
 
+        // The text the service answers.
+        private static string AskText(string server, string method, string[] namesAndValues)
+        {
+            using (var client = new WebClient())
+            {
+                return client.DownloadString(Address(server, method, namesAndValues));
+            }
+        }
+
         // A call that names a PIN and a device SN, answered by an integer.
         private static unsafe int AskDevice(string method, sbyte* URLServer, sbyte* PIN, sbyte* SN, sbyte* Client, sbyte* ClientVersion)
         {
@@ -127,10 +136,7 @@ namespace WebServicesAdapter
             {
                 try
                 {
-                    using (var client = new WebClient())
-                    {
-                        return int.Parse(client.DownloadString(Address(server, method, namesAndValues)));
-                    }
+                    return int.Parse(AskText(server, method, namesAndValues));
                 }
                 catch (WebException e) when (e.Response == null && attempt < retries)
                 {
@@ -149,10 +155,7 @@ namespace WebServicesAdapter
             byte[] version;
             try
             {
-                using (var client = new WebClient())
-                {
-                    version = Encoding.Default.GetBytes(client.DownloadString(Address(server, method, namesAndValues)));
-                }
+                version = Encoding.Default.GetBytes(AskText(server, method, namesAndValues));
             }
             catch (Exception)
             {
