@@ -36,6 +36,7 @@ namespace Tests
             Put(data, "GetDispatcherVersion.txt", "2.4.0");
             Put(data, "GetUpgradeToolVersion.txt", "1.7.2");
             Put(data, "GetWP300FWVersion.txt", "3.0.15");
+            Put(data, "GetWP300FWPackageVersion.txt", "3.1.0");
             Put(data, "GetzzzPATVersion.txt", "5.1.0");
             Put(data, "studies/1234/study.dat", "study of 1234");
             Put(data, "files/FW/firmware.bin", "firmware");
@@ -128,7 +129,7 @@ namespace Tests
             Assert.Equal("2.4.0", Version((server, buffer, length, client, clientVersion) => Module1.GetDispatcherVersion(server, buffer, length)));
             Assert.Equal("1.7.2", Version(Module1.GetUpgradeToolVersion));
             Assert.Equal("3.0.15", Version(Module1.GetWP300FWVersion));
-            Assert.Equal("3.0.15", Version(Module1.GetWP300FWPackageVersion));
+            Assert.Equal("3.1.0", Version(Module1.GetWP300FWPackageVersion));
             Assert.Equal("5.1.0", Version(Module1.GetzzzPATVersion));
         }
 

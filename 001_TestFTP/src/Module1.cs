@@ -75,7 +75,7 @@ namespace TestFTP
 
         internal static unsafe int GetWP300FWPackageVersion(sbyte* URLServer, sbyte* FWPackageVersion, int FWPackageVersionLen, sbyte* Client, sbyte* ClientVersion)
         {
-            return new WebServicesAdapter.WebServicesAdapterNet().GetWP300FWVersion(URLServer, FWPackageVersion, FWPackageVersionLen, Client, ClientVersion);
+            return new WebServicesAdapter.WebServicesAdapterNet().GetWP300FWPackageVersion(URLServer, FWPackageVersion, FWPackageVersionLen, Client, ClientVersion);
         }
 
         internal static unsafe int DownloadFile(sbyte* URLServer, sbyte* FileType, sbyte* DestinationFolder, sbyte* Client, sbyte* ClientVersion)

@@ -67,6 +67,12 @@ namespace WebServicesAdapter
                 nameof(Client), new string(Client), nameof(ClientVersion), new string(ClientVersion));
         }
 
+        public unsafe int GetWP300FWPackageVersion(sbyte* URLServer, sbyte* FWPackageVersion, int FWPackageVersionLen, sbyte* Client, sbyte* ClientVersion)
+        {
+            return AskVersion(new string(URLServer), "GetWP300FWPackageVersion", FWPackageVersion, FWPackageVersionLen,
+                nameof(Client), new string(Client), nameof(ClientVersion), new string(ClientVersion));
+        }
+
         public unsafe int GetzzzPATVersion(sbyte* URLServer, sbyte* zzzPATVersion, int zzzPATVersionLen, sbyte* Client, sbyte* ClientVersion)
         {
             return AskVersion(new string(URLServer), "GetzzzPATVersion", zzzPATVersion, zzzPATVersionLen,

@@ -82,6 +82,7 @@ namespace DispatcherStub
                 case "GetDispatcherVersion":
                 case "GetUpgradeToolVersion":
                 case "GetWP300FWVersion":
+                case "GetWP300FWPackageVersion":
                 case "GetzzzPATVersion":
                     string path = Path.Combine(_dataFolder, method + ".txt");
                     text = File.Exists(path) ? File.ReadAllText(path).Trim() : null;
