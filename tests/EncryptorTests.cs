@@ -30,6 +30,7 @@ namespace Tests
 
             Assert.Equal(0, Encryptor.EncryptDecrypt(Encrypt, plain, InFolder("enc.txt"), "tests", ""));
             Assert.DoesNotContain("PIN", File.ReadAllText(InFolder("enc.txt")));
+            Write("back.txt", "");
             Assert.Equal(0, Encryptor.EncryptDecrypt(Decrypt, InFolder("enc.txt"), InFolder("back.txt"), "tests", ""));
             Assert.Equal(File.ReadAllText(plain), File.ReadAllText(InFolder("back.txt")));
         }

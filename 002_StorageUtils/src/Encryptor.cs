@@ -90,8 +90,8 @@ namespace StorageUtils
                     if (result == (int)ErrorCode.OK && File.Exists(destination))
                     {
                         string destination_content;
-                        result = ReadFile(destination, out destination_content);
-                        if (result == (int)ErrorCode.OK  && destination_content.Equals(text_from_decryption))
+                        // an empty or unreadable destination is simply overwritten
+                        if (ReadFile(destination, out destination_content) == (int)ErrorCode.OK && destination_content.Equals(text_from_decryption))
                         {
                             LogInfo("Destination file found and equal");
                             result = (int)ErrorCode.DestinationFileFoundAndEqual;
