@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using StorageUtils;
 using Xunit;
@@ -41,18 +42,45 @@ namespace Tests
             Assert.Equal("UtilsLogging=3", Encryptor.Decrypt(Encryptor.Encrypt("UtilsLogging=3")));
         }
 
-        // tests/StationCfg.ini, beside StorageUtils.dll, sets UtilsLogging=3 under [ DEBUG ].
+        // With no install folder in the registry, tests/GeneralCfgDEfault.ini beside StorageUtils.dll
+        // sets UtilsLogging=3 under [ DEBUG ].
         [Fact]
-        public void LogFileInTheInstallFolderGetsInfoLines()
+        public void LogFileInTheInstallFolderGetsInfoLinesOnly()
         {
             string origin = "log test " + Guid.NewGuid();
             Encryptor.EncryptDecrypt(Encrypt, Write("log.txt", "text"), InFolder("log.enc"), origin, "");
+            Trace.Write("other assembly's " + origin);
+            Trace.WriteLine("other assembly's " + origin);
 
             string log = Path.Combine(Path.GetDirectoryName(typeof(Encryptor).Assembly.Location), "ZzzPatUtilsLog.log");
             using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                Assert.Contains(reader.ReadToEnd().Split('\n'), line => line.Contains("Info") && line.Contains(origin));
+                string text = reader.ReadToEnd();
+                Assert.Contains(text.Split('\n'), line => line.Contains("Info") && line.Contains(origin));
+                Assert.DoesNotContain("other assembly's " + origin, text);
             }
+        }
+
+        // A copy of StorageUtils whose log file can't be opened, since a folder takes its name, runs without a log.
+        [Fact]
+        public void UnopenableLogFileLeavesLoggingOff()
+        {
+            foreach (string name in new[] { "StorageUtils.dll", "StorageUtils.dll.config", "libkernel32.so", "Tests.dll" })
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), InFolder(name));
+            }
+            Directory.CreateDirectory(InFolder("ZzzPatUtilsLog.log"));
+            AppDomain domain = AppDomain.CreateDomain("copy", null, new AppDomainSetup { ApplicationBase = _folder });
+            domain.DoCallBack(DecryptMissingFileTwice);
+            Assert.Equal(new[] { (int)ErrorCode.SourceFileNotFound, (int)ErrorCode.SourceFileNotFound }, domain.GetData("results"));
+            AppDomain.Unload(domain);
+        }
+
+        private static void DecryptMissingFileTwice()
+        {
+            string missing = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "missing.txt");
+            int first = Encryptor.EncryptDecrypt(Decrypt, missing, missing + ".out", "tests", "");
+            AppDomain.CurrentDomain.SetData("results", new[] { first, Encryptor.EncryptDecrypt(Decrypt, missing, missing + ".out", "tests", "") });
         }
 
         [Fact]

@@ -120,7 +120,7 @@ namespace StorageUtils
         protected int GetStationConfigKey(string section, string key, int dflt)
         {
             return GetPrivateProfileInt(
-                section, key, dflt, Path.Combine(_installFolder, StationCfgFileName));
+                section, key, dflt, _stationCfgFilePath);
         }
         #endregion Get values
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace StorageUtils
@@ -43,21 +44,22 @@ namespace StorageUtils
 
         public static Logger Instance
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 if (_instance == null)
                 {
                     _instance = new Logger();
-                    if (Init())
+                    try
                     {
-                        try
+                        if (Init())
                         {
                             InitMutex();
                         }
-                        catch (Exception)
-                        {
-                            _logLevel = Severity.None;
-                        }
+                    }
+                    catch (Exception)
+                    {
+                        _logLevel = Severity.None;
                     }
                 }
 
@@ -79,6 +81,10 @@ namespace StorageUtils
             if (!String.IsNullOrEmpty(dir))
             {
                 _logLevel = GetSeverity(configuration.GetConfigLoggingValue(1));
+            }
+            else
+            {
+                _logLevel = Severity.None; // no install folder to log in
             }
 
             if (_logLevel == Severity.None)

@@ -24,5 +24,14 @@ namespace StorageUtils
 
             base.WriteLine(message);
         }
+
+        // Messages without a category can't be told to come from StorageUtils: they are dropped.
+        public override void Write(string message)
+        {
+        }
+
+        public override void WriteLine(string message)
+        {
+        }
     }
 }
