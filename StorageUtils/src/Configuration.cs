@@ -94,8 +94,8 @@ namespace StorageUtils
 
         private static string GetExecutingFolderPath()
         {
-            Assembly executing_assmebly = Assembly.GetExecutingAssembly();
-            string path = executing_assmebly.Location;
+            Assembly executingAssembly = Assembly.GetExecutingAssembly();
+            string path = executingAssembly.Location;
             DirectoryInfo dirInfo = Directory.GetParent(path);
             return dirInfo.FullName;
         }

@@ -91,9 +91,7 @@ namespace StorageUtils
             {
                 return false; // no need to log. configuration said logging is off
             }
-            string patFolder = dir;
-
-            string fullPathLogFile = Path.Combine(patFolder, LogFileName);
+            string fullPathLogFile = Path.Combine(dir, LogFileName);
             var logFileInfo = new FileInfo(fullPathLogFile);
             if (logFileInfo.Exists)
             {
@@ -102,7 +100,7 @@ namespace StorageUtils
                 {
                     // rename(delete then -> move) the existing log file
                     var fileName1 = Path.GetFileNameWithoutExtension(fullPathLogFile) + "1" + Path.GetExtension(fullPathLogFile);
-                    string fullPathLogFile1 = Path.Combine(patFolder, fileName1);
+                    string fullPathLogFile1 = Path.Combine(dir, fileName1);
                     try
                     {
                         if (File.Exists(fullPathLogFile1))
