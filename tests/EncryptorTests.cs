@@ -8,8 +8,8 @@ namespace Tests
 {
     public class EncryptorTests
     {
-        private const long Encrypt = 0xFFFE;
-        private const long Decrypt = 1;
+        private const long Encrypt = (long)EncryptionFlag.Encrypt;
+        private const long Decrypt = (long)EncryptionFlag.Decrypt;
         private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
         private string Write(string name, string text)
@@ -29,10 +29,10 @@ namespace Tests
         {
             string plain = Write("plain.txt", "PIN 1234\nstudy uploaded");
 
-            Assert.Equal(0, Encryptor.EncryptDecrypt(Encrypt, plain, InFolder("enc.txt"), "tests", ""));
+            Assert.Equal((int)ErrorCode.OK, Encryptor.EncryptDecrypt(Encrypt, plain, InFolder("enc.txt"), "tests", ""));
             Assert.DoesNotContain("PIN", File.ReadAllText(InFolder("enc.txt")));
             Write("back.txt", "");
-            Assert.Equal(0, Encryptor.EncryptDecrypt(Decrypt, InFolder("enc.txt"), InFolder("back.txt"), "tests", ""));
+            Assert.Equal((int)ErrorCode.OK, Encryptor.EncryptDecrypt(Decrypt, InFolder("enc.txt"), InFolder("back.txt"), "tests", ""));
             Assert.Equal(File.ReadAllText(plain), File.ReadAllText(InFolder("back.txt")));
         }
 
@@ -107,7 +107,7 @@ namespace Tests
             var written = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(destination, written);
 
-            Assert.Equal(0, Encryptor.EncryptDecrypt(Decrypt, InFolder("enc.txt"), destination, "tests", ""));
+            Assert.Equal((int)ErrorCode.OK, Encryptor.EncryptDecrypt(Decrypt, InFolder("enc.txt"), destination, "tests", ""));
             Assert.Equal(written, File.GetLastWriteTimeUtc(destination));
         }
     }
